@@ -143,6 +143,24 @@ namespace cmmLib
         public int ReceiveBufferSize { get { return (short)_ReceiveBuffer.Length ;  } set { _ReceiveBuffer = new byte[value];  _sPort.InBufferSize = (short)value ;} }
         public int SendBufferSize { get { return _sPort.OutBufferSize ; } set { _sPort.OutBufferSize = (short)value; } }
 
+        public void Connect()
+        {
+            try
+            {
+                OnConnectingHandler(this, new EventArgs());
+                _sPort.PortOpen = true;
+                OnConnectedHandler(this, new EventArgs());
+            }
+            catch (Exception ex)
+            {
+                _logger.Error("<Connect> Catch exception when opening serial port " + _sPort.CommPort.ToString(), ex);
+                _lastError = string.Format("<Connect> Catch exception when open serialport: {0}", ex.Message);
+
+                if (OnErrorAppeared != null)
+                    OnErrorAppeared(null, null);
+            }//end try
+        }//end Connect
+
         public void Send(byte[] datagram)
         {
             try
