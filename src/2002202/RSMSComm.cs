@@ -16,6 +16,11 @@ namespace cmmLib
         private int NumOfRemainBytes;
         private IDatagram _Datagram;
 
+        public RSMSComm()
+        {
+            _sPort.OnComm += _sPort_OnComm;
+        }
+
         public bool Connected
         {
             get { return _sPort.PortOpen; }
