@@ -284,7 +284,7 @@ namespace cmmLib
 
         object ICloneable.Clone()
         {
-            SerialPortEx serialPort =  new SerialPortEx();
+            SerialPortEx serialPort =  new SerialPortEx(_SerialPort);
             return serialPort;
         }
 
