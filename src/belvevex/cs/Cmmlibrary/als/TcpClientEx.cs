@@ -69,8 +69,8 @@ namespace cmmLib
             {
                 try
                 {
-                    _TcpClient.Client.BeginConnect(_IPEndPoint, new AsyncCallback(ConnectCallBack), null);
 					OnConnectingHandler(this, new EventArgs());
+                    _TcpClient.Client.BeginConnect(_IPEndPoint, new AsyncCallback(ConnectCallBack), null);
                 }
                 catch (SocketException SE)
                 {
@@ -426,6 +426,7 @@ namespace cmmLib
         #endregion
         public void WriteTrace(string info)
         {
+            System.Diagnostics.Debug.WriteLine(info);
         }
     }
 }
