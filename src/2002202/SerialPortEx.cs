@@ -270,7 +270,10 @@ namespace cmmLib
             {
                 OnDisconnectingHandler(this, new EventArgs());
                 // 关闭串口
-                _SerialPort.Close();
+                lock (_SerialPort)
+                {
+                    _SerialPort.Close();
+                }
             }
             finally
             {
