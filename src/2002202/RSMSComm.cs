@@ -72,9 +72,10 @@ namespace cmmLib
                             return;
                         
 
-                        ((byte[])_sPort.Input).CopyTo(_ReceiveBuffer, NumOfRemainBytes);
+                        byte[] input = (byte[])_sPort.Input;
+                        input.CopyTo(_ReceiveBuffer, NumOfRemainBytes);
 
-                        NumOfRemainBytes += numOfNewBytes;
+                        NumOfRemainBytes += input.Length;
                         IDatagram[] datagramList =
                             _Resolver.Resolve(ref _ReceiveBuffer, ref NumOfRemainBytes);
 
