@@ -7,7 +7,7 @@ namespace cmmLib
     public class SerialPortEx :
                                 ICommuniClient, ICommunication, ICloneable
     {
-        private byte[] ReceiveBuffer;
+        private byte[] ReceiveBuffer = new byte[8192];
 
         public SerialPort SerialPort
         {
@@ -140,6 +140,7 @@ namespace cmmLib
         {
             try
             {
+                OnConnectingHandler(this, new EventArgs());
                 _SerialPort.Open();
                 Stream stream = _SerialPort.BaseStream;
                 stream.BeginRead(ReceiveBuffer,
@@ -147,7 +148,7 @@ namespace cmmLib
                                  ReceiveBufferSize,
                                  new AsyncCallback(ReceiveCallBack),
                                  stream);
-                OnConnectingHandler(this, new EventArgs());
+                OnConnectedHandler(this, new EventArgs());
             }
             catch
             {

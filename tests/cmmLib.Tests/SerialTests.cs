@@ -29,10 +29,10 @@ namespace cmmLib.Tests
             BlockingCollection<SerialPortEx> received = new BlockingCollection<SerialPortEx>();
             port.OnReceived += delegate(object sender, EventArgs e) { received.Add((SerialPortEx)sender); };
             Watch(port);
-            port.ReceiveBufferSize = 1024;
 
             port.Connect();
             Assert.Equal("connecting", Wait.Next(events));
+            Assert.Equal("connected", Wait.Next(events));
             Assert.True(port.SerialPort.IsOpen);
 
             pair.Write("one\ntwo\nthr", "ee\n");
