@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -59,6 +60,16 @@ namespace cmmLib.Tests
             Assert.Equal("disconnecting", Wait.Next(events));
             Wait.Until(() => events.Contains("disconnected"));
             Assert.Equal("", Wait.Read(remote, 1));
+        }
+
+        [Fact]
+        public void OpensNoSocketForTheCloneOfEachDatagram()
+        {
+            int before = Directory.GetFiles("/proc/self/fd").Length;
+            remote.GetStream().Write(Wait.Bytes(string.Concat(Enumerable.Repeat("x\n", 100))));
+            for (int i = 0; i < 100; i++)
+                Wait.Next(received);
+            Assert.InRange(Directory.GetFiles("/proc/self/fd").Length, 0, before + 10);
         }
 
         [Fact]

@@ -163,7 +163,9 @@ namespace cmmLib
             { 
                 TcpClientEx tce = new TcpClientEx();
                 tce.IPEndPoint = new IPEndPoint(_IPEndPoint.Address, _IPEndPoint.Port);
+                tce._TcpClient.Close();
                 tce._TcpClient = new TcpClient();
+                tce._TcpClient.Client.Close();
                 tce._TcpClient.Client = _TcpClient.Client;
                 return tce;
             }
