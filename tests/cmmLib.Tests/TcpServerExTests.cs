@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Example;
 using Xunit;
 
@@ -56,6 +57,25 @@ namespace cmmLib.Tests
             server.Send(new LineDatagram(Wait.Bytes("dgm\n")));
             Assert.Equal("obj\nid\nall\ndgm\n", Wait.Read(a, 15));
             Assert.Equal("all\ndgm\n", Wait.Read(b, 8));
+        }
+
+        [Fact]
+        public void SendsToAllWhileClientsComeAndGo()
+        {
+            server.StartListen();
+            Exception error = null;
+            bool done = false;
+            Thread broadcast = new Thread(() =>
+            {
+                try { while (!Volatile.Read(ref done)) server.Send(Wait.Bytes("all\n")); }
+                catch (Exception ex) { error = ex; }
+            });
+            broadcast.Start();
+            for (int i = 0; i < 50; i++)
+                Join(out TcpClientEx session).Close();
+            Volatile.Write(ref done, true);
+            Assert.True(broadcast.Join(Wait.Timeout));
+            Assert.Null(error);
         }
 
         [Fact]

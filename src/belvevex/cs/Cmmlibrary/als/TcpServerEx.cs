@@ -46,7 +46,7 @@ namespace cmmLib
             try
             {
                 TcpClientEx tcpex = (TcpClientEx)_ClientTable[clientid];
-                _ClientTable.Remove(clientid);
+                lock (_ClientTable) { _ClientTable.Remove(clientid); }
                 logger.Error("Disconnect() in TcpServerEx.Disconnect(int clientid)");
                 tcpex.Disconnect();
             }
@@ -56,7 +56,7 @@ namespace cmmLib
         {
             try
             {
-                _ClientTable.Remove(communiclient.ClientID);
+                lock (_ClientTable) { _ClientTable.Remove(communiclient.ClientID); }
                 ((TcpClientEx)communiclient).Disconnect();
             }
             catch (Exception ex) { Console.WriteLine(ex); }
@@ -127,7 +127,8 @@ namespace cmmLib
 		#region 数据发送与接收
 		public virtual void Send(byte[] datagram)
 		{
-			Hashtable clientTable=Hashtable.Synchronized(_ClientTable);
+			Hashtable clientTable;
+			lock (_ClientTable) { clientTable = (Hashtable)_ClientTable.Clone(); }
 			foreach(TcpClientEx session in clientTable.Values)
 			{
                 Send(session, datagram);
@@ -140,7 +141,8 @@ namespace cmmLib
 		/// <param name="datagram">The data package to send.</param>
         public virtual void Send(IDatagram datagram)
 		{
-            Hashtable clientTable = Hashtable.Synchronized(_ClientTable);
+            Hashtable clientTable;
+            lock (_ClientTable) { clientTable = (Hashtable)_ClientTable.Clone(); }
 			foreach(TcpClientEx session in clientTable.Values)
 			{
                 Send(session, datagram);
@@ -260,7 +262,7 @@ namespace cmmLib
                     tcpex.OnReceived += new EventHandler(tcpex_OnReceived);
                     tcpex.OnDisconnecting += new EventHandler(tcpex_OnDisconnecting);
                     tcpex.OnDisconnected += new EventHandler(tcpex_OnDisconnected);
-                    _ClientTable.Add(tcpex.GetHashCode(), tcpex);
+                    lock (_ClientTable) { _ClientTable[tcpex.GetHashCode()] = tcpex; }
                     OnAcceptedHandler(tcpex,new EventArgs());
                 }
                 else
@@ -287,7 +289,12 @@ namespace cmmLib
 		protected virtual void tcpex_OnDisconnected(object sender, EventArgs e)
         {
             OnDisconnectedHandler(sender, e);
-            _ClientTable.Remove(sender.GetHashCode());
+            lock (_ClientTable)
+            {
+                // a closed client's handle may already be a new client's
+                if (_ClientTable[sender.GetHashCode()] == sender)
+                    _ClientTable.Remove(sender.GetHashCode());
+            }
         }
 		#endregion 随着Client的增减而自动添、减 Socket
 		#region
