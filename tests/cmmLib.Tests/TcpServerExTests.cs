@@ -18,7 +18,6 @@ namespace cmmLib.Tests
         {
             server.IPEndPoint = new IPEndPoint(IPAddress.Loopback, 0);
             server.Resolver = new LineResolver();
-            server.ReceiveBufferSize = 1024;
             server.OnAccepted += delegate(object sender, EventArgs e) { accepted.Add((TcpClientEx)sender); };
             server.OnReceived += delegate(object sender, EventArgs e) { received.Add((TcpClientEx)sender); };
         }

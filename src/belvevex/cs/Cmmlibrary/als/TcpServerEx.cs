@@ -88,6 +88,7 @@ namespace cmmLib
 		{
 			_MaxConnection	= 10;
 			_ClientTable	= new Hashtable();
+			_ReceiveBufferSize	= 8192;
 		}
 		#endregion
 		#region Property 访问器
