@@ -230,6 +230,12 @@ namespace cmmLib
             }
 			catch(ObjectDisposedException OD)
 			{Console.WriteLine(OD);}
+			catch(SocketException SE)
+			{
+				Console.WriteLine(SE);
+				if (SE.SocketErrorCode != SocketError.OperationAborted)// aborted: StopListen
+					_TcpListener.BeginAcceptTcpClient(new AsyncCallback(AcceptCallBack), _TcpListener);
+			}
 			catch(Exception ex)
 			{Console.WriteLine(ex);}
 			finally
