@@ -37,7 +37,8 @@ namespace cmmLib
         public void InitSerialPort(short portNumber, int baudRate, int parity, int dataBits, int stopBits)
         {
             _sPort.CommPort = portNumber;            
-            _sPort.Settings = string.Format("{0},{1},{2},{3}",baudRate,"n",dataBits,stopBits); 
+            // parity as System.IO.Ports.Parity: 0 none, 1 odd, 2 even, 3 mark, 4 space
+            _sPort.Settings = string.Format("{0},{1},{2},{3}",baudRate,"noems"[parity],dataBits,stopBits); 
             _sPort.RThreshold = 1;
             _sPort.Handshaking = HandshakeConstants.comNone;
             _sPort.InputMode = InputModeConstants.comInputModeBinary;
