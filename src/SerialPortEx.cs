@@ -288,8 +288,7 @@ namespace cmmLib
 
         object ICloneable.Clone()
         {
-            SerialPortEx serialPort =  new SerialPortEx(_SerialPort);
-            return serialPort;
+            return new SerialPortEx(_SerialPort);
         }
 
         #endregion

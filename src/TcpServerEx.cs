@@ -67,13 +67,11 @@ namespace cmmLib
         }
         public virtual void Send(int client, byte[] datagram)
         {
-            ICommunication comm = (ICommunication)_ClientTable[client]; ;
-            comm.Send(datagram);
+            ((ICommunication)_ClientTable[client]).Send(datagram);
         }
         public virtual void Send(int client, IDatagram datagram)//将数据 datagram 发送到socket=client
         {
-			ICommunication comm = (ICommunication) _ClientTable[client];;
-			comm.Send(datagram);
+			((ICommunication)_ClientTable[client]).Send(datagram);
         }
         public virtual void Send(ICommuniClient communiclient, IDatagram datagram)
         {
@@ -117,7 +115,7 @@ namespace cmmLib
 		public virtual int ReceiveBufferSize
 		{
 			set {_ReceiveBufferSize	= value;}
-			get {return _ReceiveBufferSize;;}
+			get {return _ReceiveBufferSize;}
 		}
 		public int SendBufferSize
 		{
@@ -238,9 +236,6 @@ namespace cmmLib
 			}
 			catch(Exception ex)
 			{Console.WriteLine(ex);}
-			finally
-			{
-			}		
 		}
 		/// <summary>
 		/// ListenThreadFun 暂时无用。
