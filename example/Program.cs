@@ -23,7 +23,6 @@ namespace Example
             TcpServerEx server = new TcpServerEx();
             server.IPEndPoint = endpoint;
             server.Resolver = new LineResolver();
-            server.ReceiveBufferSize = 8192;
             server.OnReceived += delegate(object sender, EventArgs e)
             {
                 TcpClientEx from = (TcpClientEx)sender;
